@@ -97,7 +97,14 @@ namespace mirino
 
         public byte ReadRegister(byte addr)
         {
-            throw new Exception("Not implemented");
+            if (!pipeServer.IsConnected)
+                pipeServer.WaitForConnection();
+
+            byte[] inBuffer = new byte[1];
+            byte[] msgOut = { 0x06, addr };
+            pipeServer.Write(msgOut, 0, msgOut.Length);
+            pipeServer.Read(inBuffer, 0, inBuffer.Length);
+            return inBuffer[0];
         }
     }
 }

@@ -238,7 +238,20 @@ namespace mirino
 
         public byte ReadRegister(byte addr)
         {
-            throw new Exception("Not implemented");
+            byte[] packet;
+
+            packet = new byte[2];
+            packet[0] = 6; // ReadRegister
+            packet[1] = addr;
+
+            digilent.WritePacket(0, packet);
+            // The reply is {?, 0x06, value, 0xff}.
+            packet = digilent.ReadPacketU8(0, 4);
+
+            if (packet[1] == 0x06 && packet[3] == 0xff)
+                return packet[2];
+            else
+                throw new Exception("ReadRegister failed.");
         }
     }
 }
