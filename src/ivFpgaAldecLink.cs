@@ -10,7 +10,7 @@ namespace mirino
     /// Serves a named pipe that a simulator connects to; every call blocks until a client is
     /// attached.
     /// </summary>
-    public class ivFpgaAldecLink : ivFpgaDebug
+    public class ivFpgaAldecLink : ivFpgaDebug, IDisposable
     {
         NamedPipeServerStream pipeServer;
 
@@ -20,6 +20,11 @@ namespace mirino
             // write as one command.
             pipeServer = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 10,
                 PipeTransmissionMode.Message, PipeOptions.WriteThrough);
+        }
+
+        public void Dispose()
+        {
+            pipeServer.Dispose();
         }
 
         public void WriteToSharedMemory(uint addr, byte[] data)
@@ -52,9 +57,9 @@ namespace mirino
             BitConverter.GetBytes(inBuffer.Length).CopyTo(msgOut, 5);
             
             pipeServer.Write(msgOut, 0, msgOut.Length);
-            // One Read call is trusted to return the whole block; a shorter message leaves the
-            // tail of the buffer zeroed.
-            pipeServer.Read(inBuffer, 0, inBuffer.Length);
+            // The block may come in one message or several; a pipe closed before it is whole
+            // throws EndOfStreamException.
+            pipeServer.ReadExactly(inBuffer, 0, inBuffer.Length);
             return inBuffer;
         }
 
@@ -67,10 +72,13 @@ namespace mirino
             byte[] msgOut = {0x03, signal};
             pipeServer.Write(msgOut, 0, msgOut.Length);
 
-            // Signal 0xff ends the exchange, so the pipe is dropped and the next call waits for a
-            // new client connection.
+            // Signal 0xff ends the exchange, so the pipe is dropped once the client has read the
+            // command, and the next call waits for a new client connection.
             if (signal == 0xff)
+            {
+                pipeServer.WaitForPipeDrain();
                 pipeServer.Disconnect();
+            }
         }
 
         public void WaitForSignal(byte signal)
@@ -81,8 +89,9 @@ namespace mirino
             byte[] msgOut = { 0x04, signal };
             pipeServer.Write(msgOut, 0, msgOut.Length);
 
-            // The pipe is disconnected right after the request, so the simulator's reply is never
-            // read here and the next call blocks until it reconnects.
+            // The pipe is disconnected once the simulator has read the request, so its reply is
+            // never read here and the next call blocks until it reconnects.
+            pipeServer.WaitForPipeDrain();
             pipeServer.Disconnect();
         }
 
@@ -103,7 +112,7 @@ namespace mirino
             byte[] inBuffer = new byte[1];
             byte[] msgOut = { 0x06, addr };
             pipeServer.Write(msgOut, 0, msgOut.Length);
-            pipeServer.Read(inBuffer, 0, inBuffer.Length);
+            pipeServer.ReadExactly(inBuffer, 0, inBuffer.Length);
             return inBuffer[0];
         }
     }

@@ -8,8 +8,8 @@ namespace mirino
 {
 
     /// <summary>
-    /// Thin wrapper over the dpcutil DLL for the default device; the error codes returned in erc
-    /// are stored but never checked.
+    /// Thin wrapper over the dpcutil DLL for the default device; a call that fails throws with
+    /// the error code returned in erc.
     /// </summary>
     public class Digilent
     {
@@ -43,21 +43,25 @@ namespace mirino
 
         public Digilent()
         {
-            DpcInit(out erc);
+            if (!DpcInit(out erc))
+                throw new Exception("DpcInit failed, error " + erc + ".");
             dev_index = DvmgGetDefaultDev(out erc);
             DvmgGetDevName(dev_index, dev_name, out erc);
-            DpcOpenData(out hif, dev_name, out erc, 0);
+            if (!DpcOpenData(out hif, dev_name, out erc, 0))
+                throw new Exception("DpcOpenData failed, error " + erc + ".");
         }
 
         public void WriteByte(byte reg, byte data)
         {
-            DpcPutReg(hif, reg, data, out erc, 0);
+            if (!DpcPutReg(hif, reg, data, out erc, 0))
+                throw new Exception("DpcPutReg failed, error " + erc + ".");
         }
 
         public void WritePacket(byte reg, byte[] data)
         {
             // The array's length is passed as the byte count cbData.
-            DpcPutRegRepeat(hif, reg, data, data.Length, out erc, 0);
+            if (!DpcPutRegRepeat(hif, reg, data, data.Length, out erc, 0))
+                throw new Exception("DpcPutRegRepeat failed, error " + erc + ".");
         }
 
         /// <summary>
@@ -79,14 +83,16 @@ namespace mirino
         public byte ReadByte(byte reg)
         {
             byte data;
-            DpcGetReg(hif, reg, out data, out erc, 0);
+            if (!DpcGetReg(hif, reg, out data, out erc, 0))
+                throw new Exception("DpcGetReg failed, error " + erc + ".");
             return data;
         }
 
         public byte[] ReadPacketU8(byte reg, int length)
         {
             byte[] data = new byte[length];
-            DpcGetRegRepeat(hif, reg, data, length, out erc, 0);
+            if (!DpcGetRegRepeat(hif, reg, data, length, out erc, 0))
+                throw new Exception("DpcGetRegRepeat failed, error " + erc + ".");
             return data;
         }
 

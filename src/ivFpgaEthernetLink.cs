@@ -16,7 +16,7 @@ namespace mirino
     /// UDP link where every request expects an acknowledgement datagram ending in 0xff with the
     /// command code echoed back.
     /// </summary>
-    public class ivFpgaEthernetLink : ivFpgaDebug
+    public class ivFpgaEthernetLink : ivFpgaDebug, IDisposable
     {
         private const int TimeoutSmall = 50;   //in miliseconds
         private const int TimeoutLarge = 500;  //in miliseconds
@@ -39,6 +39,14 @@ namespace mirino
             UdpClient.Connect(Fpga);
 
             MaxPacketLength = maxPacketLength;
+        }
+
+        /// <summary>
+        /// Closes the socket, so that a new link can bind the same port.
+        /// </summary>
+        public void Dispose()
+        {
+            UdpClient.Close();
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 /* Stand-in for Digilent's dpcutil library and the board behind it, not the real runtime: one
  * device, whose register 0 carries the FPGA's debug requests to the core in fpga.c. Every other
- * register is a byte queue. Its state lasts as long as the process. */
+ * register is a byte queue. Its state lasts as long as the process. StandinSetPresent lets a
+ * test unplug the device: opens and transfers then fail with a nonzero error code. */
 #include <stdlib.h>
 #include <string.h>
 #include "fpga.h"
@@ -11,6 +12,16 @@ typedef struct { unsigned char *buf; int len, cap; } queue;
 
 static queue regq[256];
 static unsigned char reply[1 + FPGA_MAX_REPLY];
+static int present = 1;
+
+void StandinSetPresent(int value) { present = value; }
+
+/* Sets the error code and tells whether the device can be reached. */
+static int ready(int *erc)
+{
+    *erc = present ? 0 : 1;
+    return present;
+}
 
 static void append(queue *q, const unsigned char *data, int n)
 {
@@ -63,7 +74,8 @@ int DvmgGetDevName(int dev, char *name, int *erc)
 
 int DpcOpenData(int *hif, char *name, int *erc, int trid)
 {
-    *erc = 0;
+    if (!ready(erc))
+        return 0;
     *hif = 1;
     return strcmp(name, DEV_NAME) == 0;
 }
@@ -72,28 +84,32 @@ int DpcCloseData(int hif, int *erc) { *erc = 0; return 1; }
 
 int DpcPutReg(int hif, unsigned char addr, unsigned char data, int *erc, int trid)
 {
-    *erc = 0;
+    if (!ready(erc))
+        return 0;
     put(addr, &data, 1);
     return 1;
 }
 
 int DpcPutRegRepeat(int hif, unsigned char addr, const unsigned char *data, int cb, int *erc, int trid)
 {
-    *erc = 0;
+    if (!ready(erc))
+        return 0;
     put(addr, data, cb);
     return 1;
 }
 
 int DpcGetReg(int hif, unsigned char addr, unsigned char *data, int *erc, int trid)
 {
-    *erc = 0;
+    if (!ready(erc))
+        return 0;
     take(&regq[addr], data, 1);
     return 1;
 }
 
 int DpcGetRegRepeat(int hif, unsigned char addr, unsigned char *data, int cb, int *erc, int trid)
 {
-    *erc = 0;
+    if (!ready(erc))
+        return 0;
     take(&regq[addr], data, cb);
     return 1;
 }

@@ -1,3 +1,5 @@
+using System;
+using System.Runtime.InteropServices;
 using mirino;
 using Xunit;
 
@@ -10,6 +12,9 @@ namespace mirino.Tests
     public class DigilentLinkTests
     {
         readonly ivFpgaDigilentLink link = new ivFpgaDigilentLink(1024);
+
+        [DllImport("dpcutil.dll")]
+        static extern void StandinSetPresent(int value);
 
         [Fact]
         public void ProcessFrameReadsBackShortAndMultiPacketSegments()
@@ -36,6 +41,23 @@ namespace mirino.Tests
             Assert.Equal(1, link.ReadRegister(ivFpgaTestbench.RegAddrPauseEngine));
             testbench.UnpauseEngine(0);
             Assert.Equal(0, link.ReadRegister(ivFpgaTestbench.RegAddrPauseEngine));
+        }
+
+        [Fact]
+        public void UnpluggedDeviceFailsInsteadOfReturningZeros()
+        {
+            var digilent = new Digilent();
+            StandinSetPresent(0);
+            try
+            {
+                Assert.Throws<Exception>(() => new Digilent());
+                Assert.Throws<Exception>(() => link.WriteRegister(ivFpgaTestbench.RegAddrPauseEngine, 1));
+                Assert.Throws<Exception>(() => digilent.ReadPacketU8(7, 4));
+            }
+            finally
+            {
+                StandinSetPresent(1);
+            }
         }
 
         [Fact]

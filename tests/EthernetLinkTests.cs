@@ -7,14 +7,24 @@ namespace mirino.Tests
 {
     /// <summary>
     /// The testbench over ivFpgaEthernetLink and the UDP FPGA stand-in at FPGA_IP:FPGA_PORT
-    /// (stubs/with-fpga). The link can't close its socket, so the tests share one.
+    /// (stubs/with-fpga). Each test binds the port with a link of its own and frees it at the end.
     /// </summary>
-    public class EthernetLinkTests
+    public class EthernetLinkTests : IDisposable
     {
         static readonly IPAddress FpgaIp = IPAddress.Parse(Environment.GetEnvironmentVariable("FPGA_IP"));
         static readonly int FpgaPort = int.Parse(Environment.GetEnvironmentVariable("FPGA_PORT"));
-        static readonly ivFpgaEthernetLink Link = new ivFpgaEthernetLink(FpgaIp, FpgaPort, 1024);
-        readonly ivFpgaTestbench testbench = new ivFpgaTestbench(Link);
+        readonly ivFpgaEthernetLink link = new ivFpgaEthernetLink(FpgaIp, FpgaPort, 1024);
+        readonly ivFpgaTestbench testbench;
+
+        public EthernetLinkTests()
+        {
+            testbench = new ivFpgaTestbench(link);
+        }
+
+        public void Dispose()
+        {
+            link.Dispose();
+        }
 
         static byte[] Pattern(int size, int seed)
         {
@@ -44,7 +54,7 @@ namespace mirino.Tests
         [Fact]
         public void GetFrameReadsEnabledSegments()
         {
-            Link.WriteToSharedMemory(200000, Pattern(1500, 4));
+            link.WriteToSharedMemory(200000, Pattern(1500, 4));
             var enabled = new ivFpgaMemorySegment(200000, 1500, true);
             var disabled = new ivFpgaMemorySegment(200000, 1500);
 
@@ -58,9 +68,9 @@ namespace mirino.Tests
         public void PauseAndUnpauseSetThePauseRegister()
         {
             testbench.PauseEngine(0);
-            Assert.Equal(1, Link.ReadRegister(ivFpgaTestbench.RegAddrPauseEngine));
+            Assert.Equal(1, link.ReadRegister(ivFpgaTestbench.RegAddrPauseEngine));
             testbench.UnpauseEngine(0);
-            Assert.Equal(0, Link.ReadRegister(ivFpgaTestbench.RegAddrPauseEngine));
+            Assert.Equal(0, link.ReadRegister(ivFpgaTestbench.RegAddrPauseEngine));
         }
 
         [Fact]
