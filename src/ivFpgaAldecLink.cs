@@ -65,16 +65,15 @@ namespace mirino
 
         public void PulseSignal(byte signal)
         {
-            bool connected = pipeServer.IsConnected;
-            if (!connected)
+            if (!pipeServer.IsConnected)
                 pipeServer.WaitForConnection();
 
             byte[] msgOut = {0x03, signal};
             pipeServer.Write(msgOut, 0, msgOut.Length);
 
-            // Signal 0xff ends the exchange, so the pipe is dropped once the client has read the
-            // command, and the next call waits for a new client connection.
-            if (signal == 0xff)
+            // PulseSignalWriteSimDebug ends the exchange, so the pipe is dropped once the client
+            // has read the command, and the next call waits for a new client connection.
+            if (signal == ivFpgaTestbench.PulseSignalWriteSimDebug)
             {
                 pipeServer.WaitForPipeDrain();
                 pipeServer.Disconnect();

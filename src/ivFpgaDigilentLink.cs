@@ -212,7 +212,6 @@ namespace mirino
         public void WaitForSignal(byte signal)
         {
             byte[] packet;
-            bool waitForFinish = false;
 
             packet = new byte[2];
             packet[0] = 4; // WaitForSignal
@@ -222,7 +221,7 @@ namespace mirino
 
             // Polls until the {?, 0x04, 0xff} reply arrives, with no timeout, so a missing signal
             // hangs the call.
-            while (!waitForFinish)
+            while (true)
             {
                 packet = digilent.ReadPacketU8(0, 3);
                 if (packet[1] == 0x04 && packet[2] == 0xff)
