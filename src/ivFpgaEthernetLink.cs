@@ -77,8 +77,8 @@ namespace mirino
                     {
                         UdpClient.Client.ReceiveTimeout = TimeoutLarge;
                         UdpClient.Send(inBuff, inBuff.Length);
-                        // inBuff is replaced by the reply, so a resend after a failure sends the
-                        // reply instead of the request.
+                        // Receive throws before inBuff is replaced by the reply, so a retry
+                        // resends the request.
                         inBuff = UdpClient.Receive(ref Fpga);
                         received = true;
                     }
